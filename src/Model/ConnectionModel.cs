@@ -93,7 +93,7 @@ namespace Onvif_IP_Camera_Manager.Model
                             {
                                 // A camera already known by host name counts as a duplicate even
                                 // when its other details differ.
-                                if (_device.OnvifCamera.DomainHost.Equals(device.OnvifCamera.DomainHost))
+                                if (_device.OnvifCamera.DomainHost.Equals(device.DiscoveredCameraInfo.Host))
                                     return;
                                 else if (_device.OnvifCamera.Equals(device.OnvifCamera))
                                     return;
@@ -113,7 +113,7 @@ namespace Onvif_IP_Camera_Manager.Model
                 {
                     // A discovered IP camera whose URI equals the new device's URL is
                     // disconnected, disposed and replaced.
-                    if (d.DiscoveredCameraInfo != null && d is IPCameraEngine && d.DiscoveredCameraInfo.Uri.ToString() == device.DeviceUrl)
+                    if (d.DiscoveredCameraInfo != null && d is RTSPCameraEngine && d.DiscoveredCameraInfo.Uri.ToString() == device.DeviceUrl)
                     {
                         found = d;
                         found.Disconnect();
@@ -194,7 +194,7 @@ namespace Onvif_IP_Camera_Manager.Model
 
         void IPCameraFactory_DeviceDiscovered(object sender, DiscoveryEventArgs e)
         {
-            var engine = new IPCameraEngine()
+            var engine = new RTSPCameraEngine()
             {
                 Type = DeviceType.OnvifCamera,
                 DiscoveredCameraInfo = e.Device
