@@ -1,7 +1,6 @@
 using System;
 using Onvif_IP_Camera_Manager.LOG;
 using Onvif_IP_Camera_Manager.Model.Data;
-using Ozeki.Media;
 using Ozeki.Media.IPCamera;
 using Ozeki.Media.Video;
 
@@ -13,14 +12,6 @@ namespace Onvif_IP_Camera_Manager.Model.Engines
     public class WebCameraEngine : Device
     {
         private WebCamera _webCamera;
-
-        /// <summary>
-        /// Gets the video sender of the USB camera
-        /// </summary>
-        public override IVideoSender VideoSender
-        {
-            get { return _webCamera != null ? _webCamera.VideoChannel : null; }
-        }
 
         /// <summary>
         /// Disconnects the USB camera
