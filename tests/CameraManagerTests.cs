@@ -81,6 +81,9 @@ namespace Onvif_IP_Camera_Manager.Tests
             Assert.True(WaitFor(() => camera.CameraState == IPCameraState.Streaming));
             Assert.Contains("Stream name: MainStream", camera.DeviceInfo);
             Assert.Contains("Encoding: MJPEG", camera.DeviceInfo);
+            camera.StartCaptureVideo(NewFolder());
+            camera.StopCaptureVideo();
+            Assert.False(camera.IsRecording);
             camera.Disconnect();
             Assert.Equal(IPCameraState.NoDevice, camera.CameraState);
 
@@ -133,6 +136,7 @@ namespace Onvif_IP_Camera_Manager.Tests
             webcam.StartCaptureVideo(folder);
             Thread.Sleep(500);
             webcam.StopCaptureVideo();
+            Assert.False(webcam.IsRecording);
             webcam.Disconnect();
             Assert.True(new FileInfo(Directory.GetFiles(folder).Single()).Length > 0);
         }

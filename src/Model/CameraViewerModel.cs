@@ -309,15 +309,14 @@ namespace Onvif_IP_Camera_Manager.Model
         /// </summary>
         private void StopViewer()
         {
-            // The viewer is stopped and also disposed, not just paused. If no device is held,
-            // nothing is stopped.
+            // The viewer is only stopped, not disposed, because the next device starts it again.
+            // If no device is held, nothing is stopped.
             if (_owner.Viewer == null || CurrentDevice == null)
             {
                 return;
             }
 
             _owner.Viewer.Stop();
-            _owner.Viewer.Dispose();
         }
 
         /// <summary>

@@ -216,9 +216,12 @@ namespace Onvif_IP_Camera_Manager.Model
         {
             // The factory event is static, so it would keep calling this instance until removed.
             IPCameraFactory.DeviceDiscovered -= IPCameraFactory_DeviceDiscovered;
-            foreach (Device device in DeviceList)
+            lock (_sync)
             {
-                device.Disconnect();
+                foreach (Device device in DeviceList)
+                {
+                    device.Disconnect();
+                }
             }
         }
 

@@ -76,6 +76,7 @@ namespace Onvif_IP_Camera_Manager.Model.Engines
             // written.
             Connector.Disconnect(MJPEGClient.VideoChannel, VideoRecorder.VideoRecorder);
             VideoRecorder.Multiplex();
+            IsRecording = false;
             Log.Motion("Video capture has been stopped");
         }
 
@@ -101,21 +102,20 @@ namespace Onvif_IP_Camera_Manager.Model.Engines
                 {
                     CameraError = string.Empty;
                     CameraState = IPCameraState.Connected;
+                    Log.Write(string.Format("{0} - MJPEG Streamer connected", MJPEGClient.DeviceUrl));
                 }
                 else
                 {
-                    // A failed connect still falls through to return true below; the outcome is
-                    // reported only through CameraState and CameraError.
                     CameraError = "NoEndpoint";
                     CameraState = IPCameraState.NoDevice;
                 }
-                Log.Write(string.Format("{0} - MJPEG Streamer connected", MJPEGClient.DeviceUrl));
-                return true;
+                return result;
             }
-            catch (Exception)
+            catch (Exception exception)
             {
-                // Any exception is swallowed and reported as a failed connect, with no error text
-                // set.
+                // Any exception is reported as a failed connect, with its message as the error text.
+                CameraError = exception.Message;
+                CameraState = IPCameraState.NoDevice;
                 return false;
             }
         }

@@ -127,6 +127,7 @@ namespace Onvif_IP_Camera_Manager.Model.Engines
             // Multiplex runs after both channels are unhooked so that the sound and the picture
             // are combined from a finished recording.
             VideoRecorder.Multiplex();
+            IsRecording = false;
             Log.Motion("Video capture has been stopped");
         }
 
@@ -179,8 +180,9 @@ namespace Onvif_IP_Camera_Manager.Model.Engines
             else
             {
                 CameraError = string.Empty;
-                // State and error handlers are attached on every connect and removed only when
-                // NoDevice is reported.
+                // State and error handlers are removed first so that a reconnect attaches them once.
+                OnvifCamera.CameraStateChanged -= OnvifCamera_CameraStateChanged;
+                OnvifCamera.CameraErrorOccurred -= OnvifCamera_CameraErrorOccurred;
                 OnvifCamera.CameraStateChanged += OnvifCamera_CameraStateChanged;
                 OnvifCamera.CameraErrorOccurred += OnvifCamera_CameraErrorOccurred;
                 Connector.Connect(OnvifCamera.VideoChannel, MotionDetector);

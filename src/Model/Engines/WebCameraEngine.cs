@@ -55,6 +55,7 @@ namespace Onvif_IP_Camera_Manager.Model.Engines
 
             Connector.Disconnect(_webCamera.VideoChannel, VideoRecorder.VideoRecorder);
             VideoRecorder.Multiplex();
+            IsRecording = false;
             Log.Motion("Video capture has been stopped");
         }
 
