@@ -7,7 +7,7 @@ using Onvif_IP_Camera_Manager.Model;
 namespace Onvif_IP_Camera_Manager.View
 {
     /// <summary>
-    /// Interaction logic for ImageSettingControl.xaml
+    /// Interaction logic for ImagingSettingsControl.xaml
     /// </summary>
     public partial class ImagingSettingsControl : UserControl
     {
