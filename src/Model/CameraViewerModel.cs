@@ -239,7 +239,7 @@ namespace Onvif_IP_Camera_Manager.Model
                 DialogResult result = folderPicker.ShowDialog();
 
                 // If the result is OK (Not cancelled)
-                if (result.ToString() == "OK")
+                if (result == DialogResult.OK)
                 {
                     // Change the file path.
                     FilePath = folderPicker.SelectedPath;
