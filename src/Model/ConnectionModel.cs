@@ -78,31 +78,31 @@ namespace Onvif_IP_Camera_Manager.Model
         {
             lock (_sync)
             {
-                foreach (Device _device in DeviceList)
+                foreach (Device listedDevice in DeviceList)
                 {
                     if (device.Type == DeviceType.WebCamera)
                     {
-                        if (_device.WebCameraInfo != null && _device.WebCameraInfo.Equals(device.WebCameraInfo))
+                        if (listedDevice.WebCameraInfo != null && listedDevice.WebCameraInfo.Equals(device.WebCameraInfo))
                             return;
                     }
-                    else if ((device.Type == DeviceType.RtspCamera || device.Type == DeviceType.OnvifCamera))
+                    else if (device.Type == DeviceType.RtspCamera || device.Type == DeviceType.OnvifCamera)
                     {
-                        if (_device.OnvifCamera != null)
+                        if (listedDevice.OnvifCamera != null)
                         {
                             if (fromDiscovery)
                             {
                                 // A camera already known by host name counts as a duplicate even
                                 // when its other details differ.
-                                if (_device.OnvifCamera.DomainHost.Equals(device.DiscoveredCameraInfo.Host))
+                                if (listedDevice.OnvifCamera.DomainHost.Equals(device.DiscoveredCameraInfo.Host))
                                     return;
-                                else if (_device.OnvifCamera.Equals(device.OnvifCamera))
+                                else if (listedDevice.OnvifCamera.Equals(device.OnvifCamera))
                                     return;
                             }
                         }
                     }
                     else if (device.Type == DeviceType.MJPEGStreamer)
                     {
-                        if (_device.MJPEGClient != null && _device.MJPEGClient.Equals(device.MJPEGClient))
+                        if (listedDevice.MJPEGClient != null && listedDevice.MJPEGClient.Equals(device.MJPEGClient))
                             return;
                     }
                 }
