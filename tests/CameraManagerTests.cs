@@ -22,7 +22,7 @@ using Xunit;
 namespace Onvif_IP_Camera_Manager.Tests
 {
     /// <summary>
-    /// The jobs through ConnectionModel and the engines, on the stand-in camera SDK.
+    /// Tests of ConnectionModel, Device and the engines, on the stand-in camera SDK.
     /// </summary>
     public class CameraManagerTests
     {
